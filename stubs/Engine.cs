@@ -227,7 +227,7 @@ namespace UnityEngine {
         public Vector3 localScale = Vector3.one;
         public Quaternion localRotation = Quaternion.identity;
         public virtual Vector3 localPosition { get; set; }
-        public Transform parent { get => dad; set => SetParent(value, true); }
+        public Transform parent => dad;
         public Vector3 position {
             get => dad ? dad.TransformPoint(localPosition) : localPosition;
             set => localPosition = dad ? dad.InverseTransformPoint(value) : value;
