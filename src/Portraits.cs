@@ -34,8 +34,8 @@ namespace SmoothPortraits
     /// <summary>Draws the kerbal's portrait now, with the head leaned and the camera shaken for it.</summary>
     internal static void Picture(Kerbal k)
     {
-      var x = k.protoCrewMember;
-      var cam = x != null && x.seat != null && x.seat.portraitCamera != null ? x.seat.portraitCamera : k.kerbalCam;
+      var member = k.protoCrewMember;
+      var cam = member != null && member.seat != null && member.seat.portraitCamera != null ? member.seat.portraitCamera : k.kerbalCam;
       if (cam == null) { return; }
       Ride.Taking(k);
       Ride.ShakeCamera(k);

@@ -68,7 +68,8 @@ namespace SmoothPortraits {
                 if (k == null) {
                     continue;
                 }
-                Head h = HeadOf(k); if (h == null || h.bone == null) {
+                Head h = HeadOf(k);
+                if (h == null || h.bone == null) {
                     continue;
                 }
 
@@ -115,10 +116,10 @@ namespace SmoothPortraits {
                         continue;
                     }
                     bool solid = false, air = false;
-                    foreach (Propellant x in e.propellants) {
-                        if (x.name == "SolidFuel") {
+                    foreach (Propellant propellant in e.propellants) {
+                        if (propellant.name == "SolidFuel") {
                             solid = true;
-                        } else if (x.name == "IntakeAir") {
+                        } else if (propellant.name == "IntakeAir") {
                             air = true;
                         }
                     }
@@ -126,34 +127,36 @@ namespace SmoothPortraits {
                     // solid motor whose thrust equals the craft's weight gives engines = 1/1.5 ≈
                     // 0.67.
                     thrust += (solid ? 1f : air ? 0.15f : 0.35f) * e.finalThrust;
-                } } float weight = Mathf.Max(0.1f, (float)v.totalMass * g);
+                }
+            }
+            float weight = Mathf.Max(0.1f, (float)v.totalMass * g);
             float engines = Mathf.Clamp(thrust / (1.5f * weight), 0f, 1.5f);
             float mach = (float)v.mach;
             // Bell curve centred on Mach 1: 1 at Mach 1, about 0.37 at Mach 0.8 or 1.2.
-            float gone = Mathf.Exp(-((mach - 1f) / 0.2f) * ((mach - 1f) / 0.2f));
+            float transonic = Mathf.Exp(-((mach - 1f) / 0.2f) * ((mach - 1f) / 0.2f));
             // At 40 kPa and Mach 1 this gives 1.5; far from Mach 1 it gives at most 0.5.
-            float air2 = Mathf.Clamp01((float)v.dynamicPressurekPa / 40f) * (0.5f + gone);
+            float aero = Mathf.Clamp01((float)v.dynamicPressurekPa / 40f) * (0.5f + transonic);
             float ground = (v.Landed || v.Splashed) ? Mathf.Clamp01((float)v.srfSpeed / 30f) * 0.5f : 0f;
             // The three sources add as vector length, so 0.5 and 0.5 give about 0.71.
-            return Mathf.Min(1.5f, Mathf.Sqrt(engines * engines + air2 * air2 + ground * ground));
+            return Mathf.Min(1.5f, Mathf.Sqrt(engines * engines + aero * aero + ground * ground));
         }
         private static Head HeadOf(Kerbal k) {
             Head h;
             if (heads.TryGetValue(k, out h)) {
                 return h;
             }
-            h = new Head { bone = Neck(k.transform) };     // One time setup for that Kerbal who has flown first time
+            h = new Head { bone = Neck(k.transform) };     // Set up once, the first time this kerbal is seen.
             // Seeding with the instance ID gives each kerbal fixed frequencies and phases for as
             // long as its object lives.
             System.Random luck = new System.Random(k.GetInstanceID());
-            Func<float, float, float> R = delegate (float lo, float hi) { return lo + (hi - lo) * (float)luck.NextDouble(); };
-            h.f1 = R(3.5f, 5f); h.f2 = R(6f, 8f); h.f3 = R(9f, 12f);
-            h.p1 = R(0f, 6.3f); h.p2 = R(0f, 6.3f); h.p3 = R(0f, 6.3f);
-            h.q1 = R(0f, 6.3f); h.q2 = R(0f, 6.3f); h.q3 = R(0f, 6.3f);
-            h.c1 = R(11f, 15f);
-            h.c2 = R(16f, 21f);
-            ProtoCrewMember x = k.protoCrewMember;
-            h.cam = (x != null && x.seat != null && x.seat.portraitCamera != null) ? x.seat.portraitCamera : k.kerbalCam;
+            Func<float, float, float> between = delegate (float lo, float hi) { return lo + (hi - lo) * (float)luck.NextDouble(); };
+            h.f1 = between(3.5f, 5f); h.f2 = between(6f, 8f); h.f3 = between(9f, 12f);
+            h.p1 = between(0f, 6.3f); h.p2 = between(0f, 6.3f); h.p3 = between(0f, 6.3f);
+            h.q1 = between(0f, 6.3f); h.q2 = between(0f, 6.3f); h.q3 = between(0f, 6.3f);
+            h.c1 = between(11f, 15f);
+            h.c2 = between(16f, 21f);
+            ProtoCrewMember member = k.protoCrewMember;
+            h.cam = (member != null && member.seat != null && member.seat.portraitCamera != null) ? member.seat.portraitCamera : k.kerbalCam;
             foreach (SkinnedMeshRenderer m in k.GetComponentsInChildren<SkinnedMeshRenderer>(true)) {
                 // Makes the skinned mesh pick up bone changes made between cameras within one
                 // frame.
@@ -171,8 +174,8 @@ namespace SmoothPortraits {
         }
         private static Transform Neck(Transform root) {
             Transform best = null;
-            int at = int.MaxValue;
-            bool chin = false;
+            int bestDepth = int.MaxValue;
+            bool bestIsNeck = false;
             foreach (Transform bone in root.GetComponentsInChildren<Transform>(true)) {
                 string name = bone.name.ToLowerInvariant();
                 bool neck = name.Contains("neck");
@@ -180,18 +183,19 @@ namespace SmoothPortraits {
                 if (!neck && !head) {
                     continue;
                 }
-                int at2 = 0;
+                int depth = 0;
                 for (Transform p = bone; p != null && p != root; p = p.parent) {
-                    at2++;
+                    depth++;
                 }
                 // Any neck bone beats a head bone. Between bones of the same kind the one nearest
                 // the root wins, and on a tie the first found is kept. Returns null if no bone
                 // matches, and Step then skips the kerbal.
-                if (best == null || (neck && !chin) || (neck == chin && at2 < at)) {
+                if (best == null || (neck && !bestIsNeck) || (neck == bestIsNeck && depth < bestDepth)) {
                     best = bone;
-                    at = at2;
-                    chin = neck;
-                } }
+                    bestDepth = depth;
+                    bestIsNeck = neck;
+                }
+            }
             return best;
         }
         public static void TurnHeads(List<Kerbal> crew) {
@@ -208,14 +212,13 @@ namespace SmoothPortraits {
             }
         }
         private static void Turn(Kerbal k, Head h) {
-            float c = clock;
             float jitter = buzz * Buzz * Portraits.Of(Portraits.buzzBy, 1.0f);
             // The amplitudes 0.5, 0.3 and 0.2 add to at most 1, so the jitter stays within ±jitter
             // degrees.
-            float nod = h.nod + jitter * (0.5f * Mathf.Sin(h.f1 * 6.283f * c + h.p1) + Damp * Mathf.Sin(h.f2 * 6.283f * c + h.p2)  + 0.2f * Mathf.Sin(h.f3 * 6.283f * c + h.p3));
+            float nod = h.nod + jitter * (0.5f * Mathf.Sin(h.f1 * 6.283f * clock + h.p1) + Damp * Mathf.Sin(h.f2 * 6.283f * clock + h.p2)  + 0.2f * Mathf.Sin(h.f3 * 6.283f * clock + h.p3));
             // The multipliers 5.9, 6.7 and 6.1 differ from 2π so the side jitter drifts against
             // the nod.
-            float side = h.side + 0.7f * jitter * (0.5f * Mathf.Sin(h.f1 * 5.9f * c + h.q1) + Damp * Mathf.Sin(h.f2 * 6.7f * c + h.q2)  + 0.2f * Mathf.Sin(h.f3 * 6.1f * c + h.q3));
+            float side = h.side + 0.7f * jitter * (0.5f * Mathf.Sin(h.f1 * 5.9f * clock + h.q1) + Damp * Mathf.Sin(h.f2 * 6.7f * clock + h.q2)  + 0.2f * Mathf.Sin(h.f3 * 6.1f * clock + h.q3));
             Transform t = k.transform;
             // The unleaned pose is saved so that Upright and SingleBack can restore it exactly.
             h.was = h.bone.rotation;
@@ -329,12 +332,11 @@ namespace SmoothPortraits {
             if (k == null || !heads.TryGetValue(k, out h) || h.cam == null || buzz <= 0.01f) {
                 return;
             }
-            float c = clock;
             // With buzz 1 and shakeBy 1, the camera sways ±0.25° in pitch and yaw.
-            float shake = (buzz * Shake) * Portraits.Of(Portraits.shakeBy, 1f);
+            float shake = buzz * Shake * Portraits.Of(Portraits.shakeBy, 1f);
             Transform t = h.cam.transform;
             h.camWas = t.localRotation;
-            t.localRotation = h.camWas * Quaternion.Euler(shake * Mathf.Sin(h.c1 * 6.283f * c + h.p2),  shake * Mathf.Sin(h.c2 * 6.283f * c + h.q1), 0f);
+            t.localRotation = h.camWas * Quaternion.Euler(shake * Mathf.Sin(h.c1 * 6.283f * clock + h.p2),  shake * Mathf.Sin(h.c2 * 6.283f * clock + h.q1), 0f);
             h.shaken = true;
         }
         public static void StillCamera(Kerbal k) {
