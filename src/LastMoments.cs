@@ -161,7 +161,7 @@ namespace SmoothPortraits
       {
         if (ceiling != null) { return ceiling; }
         const int H = 128;
-        var t = ceiling = new Texture2D(4, H, TextureFormat.RGBA32, false) { name = "SmoothPortraits smoke", wrapMode = TextureWrapMode.Clamp };
+        ceiling = new Texture2D(4, H, TextureFormat.RGBA32, false) { name = "SmoothPortraits smoke", wrapMode = TextureWrapMode.Clamp };
         var px = new Color32[4 * H];
         for (int y = 0; y < H; y++)
         {
@@ -299,11 +299,11 @@ namespace SmoothPortraits
         ready[key] = shots = new Shots();
       }
       // Timed, for the log.
-      var started = System.Diagnostics.Stopwatch.GetTimestamp();
+      var started = Stopwatch.GetTimestamp();
       // Prepare always shoots with fire, so the set has the four frames that Fresh requires,
       // whether or not the loss later burns.
       shots.Take(key, part, true, from, (Vector3)FlightGlobals.getUpAxis(midship));
-      PreparedTicks += System.Diagnostics.Stopwatch.GetTimestamp() - started;
+      PreparedTicks += Stopwatch.GetTimestamp() - started;
       Prepared++;
       // Someone who has gone keeps nothing: their pictures are given back.
       readyGone.Clear();
@@ -433,7 +433,7 @@ namespace SmoothPortraits
     private static void WillDieNow(Part p)
     {
       if (p == null || Setting == null || !Setting.Value || p.protoModuleCrew == null || p.protoModuleCrew.Count == 0) { return; }
-      var clock = System.Diagnostics.Stopwatch.GetTimestamp();
+      var clock = Stopwatch.GetTimestamp();
       var gallery = KerbalPortraitGallery.Instance;
       if (gallery == null || !gallery.isActiveAndEnabled) { return; }
       var list = Portraits.Crew(gallery);
@@ -472,7 +472,7 @@ namespace SmoothPortraits
       }
       if (n == 0) { return; }
       // Timed, for the log.
-      var ms = (System.Diagnostics.Stopwatch.GetTimestamp() - clock) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+      var ms = (Stopwatch.GetTimestamp() - clock) * 1000.0 / Stopwatch.Frequency;
       Said = Time.time.ToString("F2") + ": " + n + " last picture" + (n == 1 ? "" : "s") + " for "
         + (p.partInfo != null ? p.partInfo.title : p.name)
         + (afire ? ", fire (blast " + power.ToString("F2") + ", " + Burnable(p).ToString("F0") + " kg in it)" : ", no fire")
@@ -564,7 +564,7 @@ namespace SmoothPortraits
           ? k.protoCrewMember.seat.portraitCamera : k.kerbalCam;
         var glow = new GameObject("SmoothPortraits fire light").AddComponent<Light>();
         glow.type = LightType.Point; glow.renderMode = LightRenderMode.ForcePixel;
-        glow.shadows = TestShadows ? UnityEngine.LightShadows.Soft : UnityEngine.LightShadows.None;
+        glow.shadows = TestShadows ? LightShadows.Soft : LightShadows.None;
         glow.shadowStrength = 0.85f;
         // Lights everything the seat's camera and the kerbal's own camera draw.
         glow.cullingMask = portraitCam != null ? (portraitCam.cullingMask | k.kerbalCam.cullingMask) : k.kerbalCam.cullingMask;
@@ -674,7 +674,7 @@ namespace SmoothPortraits
       Texture staticImage;
       float seed, rollFrom;                        // The roll rolls up from its own start, not from the start of the picture.
       const int Bands = 16;                        // More of them is a smoother tear.
-      UnityEngine.Vector2 snowAt;                  // Where in the static picture the snow is taken from, this frame.
+      Vector2 snowAt;                  // Where in the static picture the snow is taken from, this frame.
       int snowFrame = -1;
       const float FlashFor = 0.07f, FireFor = 1.25f;
       const float TearFrom = 0.55f, SnowFrom = 1.15f, FadeFrom = 1.75f, End = 2.2f;
@@ -848,16 +848,16 @@ namespace SmoothPortraits
         clip.AddComponent<RectMask2D>();
         size = ((RectTransform)image.transform).rect.size;
         lower = new RawImage[Bands]; upper = new RawImage[Bands];
-        ((Graphic)Layer(area, "black", LastMoments.White)).color = Color.black;
+        Layer(area, "black", LastMoments.White).color = Color.black;
         wholeA = Layer(area, "picture", LastMoments.White);
         wholeB = Layer(area, "picture over", LastMoments.White);
         smoke = Layer(area, "smoke", LastMoments.Ceiling);
-        ((Graphic)smoke).color = new Color(0.11f, 0.095f, 0.085f, 0f);
+        smoke.color = new Color(0.11f, 0.095f, 0.085f, 0f);
         veil = Layer(area, "flash", LastMoments.White);
-        ((Graphic)veil).color = new Color(1f, 0.95f, 0.86f, 0f);
+        veil.color = new Color(1f, 0.95f, 0.86f, 0f);
         // The static the portraits already have when a kerbal cannot be seen - the game's own picture.
-        snow = Layer(area, "static", (UnityEngine.Object)staticImage != null ? staticImage : LastMoments.White);
-        ((Graphic)snow).color = new Color(1f, 1f, 1f, 0f);
+        snow = Layer(area, "static", staticImage != null ? staticImage : LastMoments.White);
+        snow.color = new Color(1f, 1f, 1f, 0f);
         Show(0f);
       }
       /// <summary>One band over the clip area, a sixteenth of its height, counted from the bottom.</summary>
@@ -937,7 +937,6 @@ namespace SmoothPortraits
         if (!fire || count < 4)
         {
           img = frames[t < 0.05f || count < 2 ? 0 : 1];   // The game's own one first.
-          unevenness = 1f;
         }
         else if (t < 0.035f) { img = frames[0]; }
         else if (t < FlashFor) { img = frames[1]; flash = 0.55f; }
@@ -1000,26 +999,26 @@ namespace SmoothPortraits
           Place(wholeA, img, dx, dy, 0f, 1f, unevenness, 1f);
           Place(wholeB, other, dx, dy, 0f, 1f, unevenness, other != null ? amount : 0f);
         }
-        ((Graphic)veil).color = new Color(1f, 0.95f, 0.86f, Mathf.Clamp01(flash));
+        veil.color = new Color(1f, 0.95f, 0.86f, Mathf.Clamp01(flash));
         if (fire && count >= 4 && t > FlashFor)
         {
           // The smoke rises up the picture, thickening as it goes.
           float f = Mathf.Clamp01((t - 0.2f) / 1.3f);
           // The smoke's bottom edge slides from 0.55 below the picture up to 0.15, and the texture
           // is clamped outside that range.
-          smoke.uvRect = new Rect(0, UnityEngine.Mathf.Lerp(-0.55f, 0.15f, f) + 0.03f * Wobble(t * 2f, 9), 1f, 1f);
-          ((Graphic)smoke).color = new Color(0.11f, 0.095f, 0.085f, FadeFromCold * UnityEngine.Mathf.Sqrt(f));
+          smoke.uvRect = new Rect(0, Mathf.Lerp(-0.55f, 0.15f, f) + 0.03f * Wobble(t * 2f, 9), 1f, 1f);
+          smoke.color = new Color(0.11f, 0.095f, 0.085f, FadeFromCold * Mathf.Sqrt(f));
         }
-        else {((Graphic)smoke).color = new Color(0.11f, 0.095f, 0.085f, 0f); }
+        else {smoke.color = new Color(0.11f, 0.095f, 0.085f, 0f); }
         if (snow.texture != null && eye > 0)
         {
           // One random spot per frame: with 0.66 plus a 0.3334 window, the window stays inside the
           // texture.
           if (Time.frameCount != snowFrame) { snowFrame = Time.frameCount; snowAt = new Vector2(UnityEngine.Random.value * 0.66f, UnityEngine.Random.value * 0.66f); }
           snow.uvRect = staticImage != null ? new Rect(snowAt.x, snowAt.y, 0.3334f, 0.3334f) : new Rect(0, 0, 1, 1);
-          ((Graphic)snow).color = new Color(1f, 1f, 1f, eye);
+          snow.color = new Color(1f, 1f, 1f, eye);
         }
-        else {((Graphic)snow).color = new Color(1f, 1f, 1f, 0f); }
+        else {snow.color = new Color(1f, 1f, 1f, 0f); }
       }
       /// <summary>Where one picture of it is, which part of the texture it shows, and how bright.</summary>
       static void Place(RawImage band, Texture tex, float x, float y, float v, float tall, float bright, float alpha)
