@@ -290,10 +290,10 @@ namespace SmoothPortraits
       var part = key.InPart;
       // The blast is placed below the part and a little to one side.
       var midship = part.transform.position;
-      Vector3 stepUp = (Vector3)FlightGlobals.getUpAxis(midship), lat5 = Vector3.ProjectOnPlane(UnityEngine.Random.onUnitSphere, stepUp);
+      Vector3 up = (Vector3)FlightGlobals.getUpAxis(midship), aside = Vector3.ProjectOnPlane(UnityEngine.Random.onUnitSphere, up);
       // The source is 0.6 m below and 0.8 m to one side. A random direction almost along up would
       // normalize badly, so it is dropped.
-      var from = midship - stepUp * 0.6f + (lat5.sqrMagnitude > 0.001f ? lat5.normalized : Vector3.zero) * 0.8f;
+      var from = midship - up * 0.6f + (aside.sqrMagnitude > 0.001f ? aside.normalized : Vector3.zero) * 0.8f;
       if (!ready.TryGetValue(key, out var shots))
       {
         ready[key] = shots = new Shots();
@@ -302,7 +302,7 @@ namespace SmoothPortraits
       var started = Stopwatch.GetTimestamp();
       // Prepare always shoots with fire, so the set has the four frames that Fresh requires,
       // whether or not the loss later burns.
-      shots.Take(key, part, true, from, (Vector3)FlightGlobals.getUpAxis(midship));
+      shots.Take(key, part, true, from, up);
       PreparedTicks += Stopwatch.GetTimestamp() - started;
       Prepared++;
       // Someone who has gone keeps nothing: their pictures are given back.
@@ -433,7 +433,7 @@ namespace SmoothPortraits
     private static void WillDieNow(Part p)
     {
       if (p == null || Setting == null || !Setting.Value || p.protoModuleCrew == null || p.protoModuleCrew.Count == 0) { return; }
-      var clock = Stopwatch.GetTimestamp();
+      var started = Stopwatch.GetTimestamp();
       var gallery = KerbalPortraitGallery.Instance;
       if (gallery == null || !gallery.isActiveAndEnabled) { return; }
       var list = Portraits.Crew(gallery);
@@ -444,24 +444,24 @@ namespace SmoothPortraits
 
       var place = p.transform.position;
       // How hard a blast comes to this part, and where it is.
-      double power = NearestBlast(place, 30f, out var rootedWhere);
+      double power = NearestBlast(place, 30f, out var blastAt);
       // Example: a part with no blast nearby but 5 kg or more of burnable resource still burns.
       bool afire = power >= 0.2 || Burnable(p) >= 5;
       Vector3 up = (Vector3)FlightGlobals.getUpAxis(place);
       // No blast of its own: one is placed below the part.
-      if ((rootedWhere - place).sqrMagnitude < 0.25f) { rootedWhere = place - up * 0.6f + UnityEngine.Random.onUnitSphere * 0.4f; }
+      if ((blastAt - place).sqrMagnitude < 0.25f) { blastAt = place - up * 0.6f + UnityEngine.Random.onUnitSphere * 0.4f; }
       int n = 0;
-      foreach (var it in p.protoModuleCrew)
+      foreach (var member in p.protoModuleCrew)
       {
-        if (it == null) { continue; }
-        foreach (var q in list)
+        if (member == null) { continue; }
+        foreach (var portrait in list)
         {
-          if (q == null || q.portrait == null || !q.gameObject.activeInHierarchy) { continue; }
+          if (portrait == null || portrait.portrait == null || !portrait.gameObject.activeInHierarchy) { continue; }
           // A kerbal inside a part is matched by crew record. An EVA portrait has no crewMember
           // and is matched when its EVA part is the one lost.
-          bool same = q.crewMember != null ? q.crewMember.protoCrewMember == it : q.crewEVAMember != null && q.crewEVAMember.part == p;
-          if (!same || !Portraits.Showing(q)) { continue; }
-          var ghost = Ghost.Make(q, it.name, p, afire, rootedWhere, up, Fresh(q.crewMember));
+          bool same = portrait.crewMember != null ? portrait.crewMember.protoCrewMember == member : portrait.crewEVAMember != null && portrait.crewEVAMember.part == p;
+          if (!same || !Portraits.Showing(portrait)) { continue; }
+          var ghost = Ghost.Make(portrait, member.name, p, afire, blastAt, up, Fresh(portrait.crewMember));
           if (ghost == null) { break; }
           ghosts.Add(ghost);
           n++;
@@ -472,7 +472,7 @@ namespace SmoothPortraits
       }
       if (n == 0) { return; }
       // Timed, for the log.
-      var ms = (Stopwatch.GetTimestamp() - clock) * 1000.0 / Stopwatch.Frequency;
+      var ms = (Stopwatch.GetTimestamp() - started) * 1000.0 / Stopwatch.Frequency;
       Said = Time.time.ToString("F2") + ": " + n + " last picture" + (n == 1 ? "" : "s") + " for "
         + (p.partInfo != null ? p.partInfo.title : p.name)
         + (afire ? ", fire (blast " + power.ToString("F2") + ", " + Burnable(p).ToString("F0") + " kg in it)" : ", no fire")
@@ -553,7 +553,7 @@ namespace SmoothPortraits
         var head = k.headTransform != null ? k.headTransform.position : (neck != null ? neck.position : k.transform.position);
         // The head is thrown away from the side the lost part is on.
         float turn = Vector3.Dot(Vector3.ProjectOnPlane(toLost, k.transform.up), k.transform.right) >= 0 ? -1f : 1f;
-        var glanceFrom = (0.8f * turn * k.transform.forward + 0.35f * k.transform.right).normalized;
+        var throwAxis = (0.8f * turn * k.transform.forward + 0.35f * k.transform.right).normalized;
 
         // Skins are recalculated for each render, so each picture shows the neck as it is turned then.
         foreach (var r in k.GetComponentsInChildren<SkinnedMeshRenderer>(true)) { r.forceMatrixRecalculationPerRender = true; }
@@ -573,48 +573,48 @@ namespace SmoothPortraits
         glow.enabled = false;
         try
         {
-          Shoot(k, neck, neckWas, glanceFrom, 7f, picture, 0);
+          Shoot(k, neck, neckWas, throwAxis, 7f, picture, 0);
 
           if (fire)
           {
             // The way from the head to the camera, and the ways across it towards the blast and down.
-            var toRun = (portraitCam != null ? portraitCam.transform.position : head + k.transform.forward * 0.6f) - head;
+            var toCamera = (portraitCam != null ? portraitCam.transform.position : head + k.transform.forward * 0.6f) - head;
             // Example: a camera 0.6 m away puts the flash 0.33 m in front of the face (0.55 ×
             // 0.6). The 0.2 m floor keeps the division below from blowing up.
-            float range = Mathf.Max(0.2f, toRun.magnitude);
-            toRun /= range;
-            var riseInto = Vector3.ProjectOnPlane(toLost, toRun);
+            float range = Mathf.Max(0.2f, toCamera.magnitude);
+            toCamera /= range;
+            var towardBlast = Vector3.ProjectOnPlane(toLost, toCamera);
             // When the blast lies along the camera axis, downward is used instead.
-            if (riseInto.sqrMagnitude < 0.001f) { riseInto = Vector3.ProjectOnPlane(under, toRun); }
-            riseInto.Normalize();
-            var sideways = Vector3.ProjectOnPlane(under, toRun).normalized;
+            if (towardBlast.sqrMagnitude < 0.001f) { towardBlast = Vector3.ProjectOnPlane(under, toCamera); }
+            towardBlast.Normalize();
+            var downward = Vector3.ProjectOnPlane(under, toCamera).normalized;
 
             // The flash: just in front of the face, from the side of the blast.
-            var at = head + toRun * Mathf.Min(0.4f, 0.55f * range);
+            var at = head + toCamera * Mathf.Min(0.4f, 0.55f * range);
             glow.enabled = true;
-            glow.transform.position = at + riseInto * 0.35f;
+            glow.transform.position = at + towardBlast * 0.35f;
             glow.color = new Color(1f, 0.93f, 0.8f); glow.intensity = 7.5f; glow.range = 3f;
-            Shoot(k, neck, neckWas, glanceFrom, 10f, picture, 1);
+            Shoot(k, neck, neckWas, throwAxis, 10f, picture, 1);
 
             // In the orange fire, with the sun and the ambient light dimmed.
             if (sun != null) { sun.intensity = sunWas * 0.35f; }
             RenderSettings.ambientLight = lightWas * 0.45f;
-            glow.transform.position = head + riseInto * 0.34f + toRun * 0.26f + sideways * 0.3f;
+            glow.transform.position = head + towardBlast * 0.34f + toCamera * 0.26f + downward * 0.3f;
             glow.color = new Color(1f, 0.5f, 0.18f); glow.intensity = 3.3f; glow.range = 2.2f;
-            Shoot(k, neck, neckWas, glanceFrom, 12f, picture, 2);
+            Shoot(k, neck, neckWas, throwAxis, 12f, picture, 2);
 
             // Darker still, the fire moved a little to one side.
             if (sun != null) { sun.intensity = sunWas * 0.18f; }
             RenderSettings.ambientLight = lightWas * 0.3f;
             // The light is swung 25 to 40 degrees around the camera axis, to a random side.
-            glow.transform.position = head + Quaternion.AngleAxis(UnityEngine.Random.Range(25f, 40f) * (UnityEngine.Random.value < 0.5f ? -1f : 1f), toRun) * riseInto * 0.36f + toRun * 0.2f + sideways * 0.4f;
+            glow.transform.position = head + Quaternion.AngleAxis(UnityEngine.Random.Range(25f, 40f) * (UnityEngine.Random.value < 0.5f ? -1f : 1f), toCamera) * towardBlast * 0.36f + toCamera * 0.2f + downward * 0.4f;
             glow.color = new Color(1f, 0.4f, 0.12f); glow.intensity = 2.3f; glow.range = 2.2f;
-            Shoot(k, neck, neckWas, glanceFrom, 12f, picture, 3);
+            Shoot(k, neck, neckWas, throwAxis, 12f, picture, 3);
           }
           else
           {
             // No fire: the head turned further, as the second picture.
-            Shoot(k, neck, neckWas, glanceFrom, 12f, picture, 1);
+            Shoot(k, neck, neckWas, throwAxis, 12f, picture, 1);
           }
         }
         finally
@@ -682,7 +682,7 @@ namespace SmoothPortraits
       Vector2 size;
       bool hidden;
 
-      public static Ghost Make(KerbalPortrait portrait, string name, Part part, bool fire, Vector3 from, Vector3 up, Shots ready, bool forReal = true)
+      public static Ghost Make(KerbalPortrait portrait, string name, Part part, bool fire, Vector3 from, Vector3 up, Shots prepared, bool forReal = true)
       {
         var g = new Ghost { name = name, seed = UnityEngine.Random.value * 100f, staticImage = portrait.overlayImg };
         var k = portrait.crewMember;
@@ -691,7 +691,7 @@ namespace SmoothPortraits
         // A prepared set always has four frames. Without fire only two are kept: the prepared
         // frame 0 is copied over slot 1, the live avatar goes into slot 0, and count is set back
         // to 2.
-        if (k != null && ready != null && ready.count >= 4) { g.shots = ready; if (!fire) { ready.Copy(ready.frames[0], 1); ready.Copy(k.avatarTexture, 0); ready.count = 2; } }
+        if (k != null && prepared != null && prepared.count >= 4) { g.shots = prepared; if (!fire) { prepared.Copy(prepared.frames[0], 1); prepared.Copy(k.avatarTexture, 0); prepared.count = 2; } }
         else if (k != null) { g.shots = new Shots(); g.shots.Take(k, part, fire, from, up); }
         else
         {
@@ -710,8 +710,8 @@ namespace SmoothPortraits
       bool Lay(KerbalPortrait portrait, bool forReal)
       {
         var image = portrait.portrait;
-        var outside = image.canvas != null ? image.canvas.rootCanvas : null;
-        if (outside == null) { return false; }
+        var rootCanvas = image.canvas != null ? image.canvas.rootCanvas : null;
+        if (rootCanvas == null) { return false; }
 
         // The copy is built under an inactive holder first, and only then put in the portrait's place on
         // the root canvas, with its world place and scale.
@@ -731,48 +731,48 @@ namespace SmoothPortraits
 
           // The face - with its masking parent, if it has one - and the name are copied, each placed where
           // it is in the portrait.
-          var body = portrait.portrait.transform.parent != null && portrait.portrait.transform.parent != guide
+          var face = portrait.portrait.transform.parent != null && portrait.portrait.transform.parent != guide
             && portrait.portrait.transform.parent.GetComponent<Mask>() != null
             ? portrait.portrait.transform.parent : portrait.portrait.transform;
-          var words = portrait.nameField != null ? portrait.nameField.transform.parent : null;
-          if (words == guide || words == null) { words = portrait.nameField != null ? portrait.nameField.transform : null; }
-          RawImage wholePart = null;
-          foreach (var source in new[] { body, words })
+          var label = portrait.nameField != null ? portrait.nameField.transform.parent : null;
+          if (label == guide || label == null) { label = portrait.nameField != null ? portrait.nameField.transform : null; }
+          RawImage copiedImage = null;
+          foreach (var source in new[] { face, label })
           {
             if (source == null) { continue; }
-            var one = UnityEngine.Object.Instantiate(source.gameObject, root, false);
-            one.name = source.name;
-            var two = (RectTransform)one.transform;
+            var clone = UnityEngine.Object.Instantiate(source.gameObject, root, false);
+            clone.name = source.name;
+            var cloneRect = (RectTransform)clone.transform;
             if (source.parent != guide)
             {
-              var g = (RectTransform)source;
-              two.anchorMin = two.anchorMax = new Vector2(0.5f, 0.5f);
-              two.sizeDelta = g.rect.size; two.pivot = g.pivot;
+              var sourceRect = (RectTransform)source;
+              cloneRect.anchorMin = cloneRect.anchorMax = new Vector2(0.5f, 0.5f);
+              cloneRect.sizeDelta = sourceRect.rect.size; cloneRect.pivot = sourceRect.pivot;
               // The anchors sit at the portrait's centre, so the local point is moved from the
               // portrait's pivot to its centre. Example: pivot (0,0) on a 100×120 portrait gives
               // an offset of (-50,-60).
-              two.anchoredPosition = (Vector2)guide.InverseTransformPoint(g.position) + Vector2.Scale(guide.pivot - new Vector2(0.5f, 0.5f), guide.rect.size);
+              cloneRect.anchoredPosition = (Vector2)guide.InverseTransformPoint(sourceRect.position) + Vector2.Scale(guide.pivot - new Vector2(0.5f, 0.5f), guide.rect.size);
             }
-            Strip(one);
-            if (source == body) { wholePart = body == portrait.portrait.transform ? one.GetComponent<RawImage>() : one.transform.Find(portrait.portrait.name) != null ? one.transform.Find(portrait.portrait.name).GetComponent<RawImage>() : one.GetComponentInChildren<RawImage>(true); }
+            Strip(clone);
+            if (source == face) { copiedImage = face == portrait.portrait.transform ? clone.GetComponent<RawImage>() : clone.transform.Find(portrait.portrait.name) != null ? clone.transform.Find(portrait.portrait.name).GetComponent<RawImage>() : clone.GetComponentInChildren<RawImage>(true); }
             // The masking parent keeps its clip, but its own graphic is not shown; what is left of it is black.
-            if (source == body && body != portrait.portrait.transform)
+            if (source == face && face != portrait.portrait.transform)
             {
-              var mask = one.GetComponent<Mask>();
+              var mask = clone.GetComponent<Mask>();
               if (mask != null && mask.enabled) { mask.showMaskGraphic = false; }
-              else { var g = one.GetComponent<Graphic>(); if (g != null) { g.enabled = false; } }
-              var back = one.GetComponent<Graphic>(); if (back != null) { back.color = Color.black; }
+              else { var g = clone.GetComponent<Graphic>(); if (g != null) { g.enabled = false; } }
+              var back = clone.GetComponent<Graphic>(); if (back != null) { back.color = Color.black; }
             }
           }
-          if (wholePart == null) { UnityEngine.Object.Destroy(made); return false; }
+          if (copiedImage == null) { UnityEngine.Object.Destroy(made); return false; }
 
           // Placed where the portrait is on the screen, with the size it has there.
           var pos = guide.position; var scale = guide.lossyScale; var rot = guide.rotation;
-          root.SetParent(outside.transform, false);
-          var kept = outside.transform.lossyScale;
+          root.SetParent(rootCanvas.transform, false);
+          var canvasScale = rootCanvas.transform.lossyScale;
           // Dividing by the root canvas's own scale gives the copy the same world scale as the
           // portrait. Max keeps a zero scale from dividing by zero.
-          root.localScale = new Vector3(scale.x / Mathf.Max(1e-6f, kept.x), scale.y / Mathf.Max(1e-6f, kept.y), 1f);
+          root.localScale = new Vector3(scale.x / Mathf.Max(1e-6f, canvasScale.x), scale.y / Mathf.Max(1e-6f, canvasScale.y), 1f);
           root.position = pos; root.rotation = rot;
           root.SetAsLastSibling();          // Over anything that is drawn before it.
           // This keeps a layout group on the root canvas from moving the copy.
@@ -792,7 +792,7 @@ namespace SmoothPortraits
           original.SetActive(false);
           }
           else {fade.alpha = 0f;}
-          Feed(wholePart);
+          Feed(copiedImage);
           return true;
         }
         catch (Exception x) { Kit.Log("Smooth Portraits", "the portrait could not be copied: " + x.Message); return false; }
@@ -932,7 +932,7 @@ namespace SmoothPortraits
         Texture img;
         Texture other = null;                          // Shown over it: the flash fading, or the second fire picture.
         float amount = 0f;                             // How much of the other is let through.
-        float unevenness = 1f;                         // How bright the pictures are.
+        float brightness = 1f;                         // How bright the pictures are.
         float flash = 0f;                              // How much of the flash veil is shown.
         if (!fire || count < 4)
         {
@@ -958,14 +958,14 @@ namespace SmoothPortraits
           }
           // Brightness falls from 1 to 0.55 over 1.25 s, scaled by a noise factor between 0.75 and
           // 1.25.
-          unevenness = Mathf.Lerp(1f, 0.55f, Mathf.Clamp01(since / 1.25f)) * (0.75f + 0.5f * Mathf.PerlinNoise(t * 13f, seed + 7f));
+          brightness = Mathf.Lerp(1f, 0.55f, Mathf.Clamp01(since / 1.25f)) * (0.75f + 0.5f * Mathf.PerlinNoise(t * 13f, seed + 7f));
         }
         float tearFrom = fire ? TearFrom : TearFromCold;
         float snowFrom = fire ? SnowFrom : SnowFromCold;
         // With fire, the tear grows from 0.55 s to 1.6 s and is squared. At t = 1.075 s it is 0.5,
         // squared to 0.25.
         float grow = Mathf.Clamp01((t - tearFrom) / (snowFrom + 0.45f - tearFrom)); grow *= grow;
-        float pageAt = 0f;                                  // How far the picture has rolled.
+        float rolled = 0f;                                  // How far the picture has rolled.
         if (t > snowFrom - 0.2f)
         {
           // Zero means not yet started. The roll always starts after t has passed snowFrom - 0.2,
@@ -973,11 +973,11 @@ namespace SmoothPortraits
           if (rollFrom <= 0f) { rollFrom = t; }
           // The roll speeds up as it goes: 0.5 s after it starts it has moved 0.9 × 0.25 = 0.225
           // of the picture's height.
-          pageAt = 0.9f * (t - rollFrom) * (t - rollFrom);
+          rolled = 0.9f * (t - rollFrom) * (t - rollFrom);
         }
-        float eye = Mathf.Clamp01((t - snowFrom) / 0.3f);
+        float snowAlpha = Mathf.Clamp01((t - snowFrom) / 0.3f);
         // Bands are used only once all sixteen exist; until then the whole pictures are shown.
-        if ((grow > 0f || pageAt > 0f) && bands == Bands)
+        if ((grow > 0f || rolled > 0f) && bands == Bands)
         {
           // A null texture disables the image, so the whole pictures are switched off while the
           // bands show the frames.
@@ -986,18 +986,18 @@ namespace SmoothPortraits
           for (int i = 0; i < Bands; i++)
           {
             // Each band is pushed sideways on its own, some of them jolted harder, and all of them rolled.
-            float work = grow * (0.35f * Wobble(t * 18f + i * 0.35f, 5) + (Mathf.PerlinNoise(i * 0.9f + seed, t * 6f) > 0.72f ? 0.5f * Wobble(t * 40f, i) : 0f));
-            // The frames wrap with Repeat, so a row pushed past the top by pageAt comes back in
+            float shift = grow * (0.35f * Wobble(t * 18f + i * 0.35f, 5) + (Mathf.PerlinNoise(i * 0.9f + seed, t * 6f) > 0.72f ? 0.5f * Wobble(t * 40f, i) : 0f));
+            // The frames wrap with Repeat, so a row pushed past the top by the roll comes back in
             // from the bottom.
-            float mid = i / (float)Bands + pageAt;         // Which row of the picture it shows.
-            Place(lower[i], img, dx + work * w, dy, mid, 1f / Bands, unevenness, 1f);
-            Place(upper[i], other, dx + work * w, dy, mid, 1f / Bands, unevenness, other != null ? amount : 0f);
+            float row = i / (float)Bands + rolled;         // Which row of the picture it shows.
+            Place(lower[i], img, dx + shift * w, dy, row, 1f / Bands, brightness, 1f);
+            Place(upper[i], other, dx + shift * w, dy, row, 1f / Bands, brightness, other != null ? amount : 0f);
           }
         }
         else
         {
-          Place(wholeA, img, dx, dy, 0f, 1f, unevenness, 1f);
-          Place(wholeB, other, dx, dy, 0f, 1f, unevenness, other != null ? amount : 0f);
+          Place(wholeA, img, dx, dy, 0f, 1f, brightness, 1f);
+          Place(wholeB, other, dx, dy, 0f, 1f, brightness, other != null ? amount : 0f);
         }
         veil.color = new Color(1f, 0.95f, 0.86f, Mathf.Clamp01(flash));
         if (fire && count >= 4 && t > FlashFor)
@@ -1010,13 +1010,13 @@ namespace SmoothPortraits
           smoke.color = new Color(0.11f, 0.095f, 0.085f, FadeFromCold * Mathf.Sqrt(f));
         }
         else {smoke.color = new Color(0.11f, 0.095f, 0.085f, 0f); }
-        if (snow.texture != null && eye > 0)
+        if (snow.texture != null && snowAlpha > 0)
         {
           // One random spot per frame: with 0.66 plus a 0.3334 window, the window stays inside the
           // texture.
           if (Time.frameCount != snowFrame) { snowFrame = Time.frameCount; snowAt = new Vector2(UnityEngine.Random.value * 0.66f, UnityEngine.Random.value * 0.66f); }
           snow.uvRect = staticImage != null ? new Rect(snowAt.x, snowAt.y, 0.3334f, 0.3334f) : new Rect(0, 0, 1, 1);
-          snow.color = new Color(1f, 1f, 1f, eye);
+          snow.color = new Color(1f, 1f, 1f, snowAlpha);
         }
         else {snow.color = new Color(1f, 1f, 1f, 0f); }
       }
