@@ -559,9 +559,7 @@ namespace SmoothPortraits
         foreach (var r in k.GetComponentsInChildren<SkinnedMeshRenderer>(true)) { r.forceMatrixRecalculationPerRender = true; }
         var sun = Sun(); float sunWas = sun != null ? sun.intensity : 0f;
         var lightWas = RenderSettings.ambientLight;
-        // The camera that draws the kerbal: their seat's portrait camera if there is one, their own if not.
-        var portraitCam = k.protoCrewMember != null && k.protoCrewMember.seat != null && k.protoCrewMember.seat.portraitCamera != null
-          ? k.protoCrewMember.seat.portraitCamera : k.kerbalCam;
+        var portraitCam = Portraits.CameraOf(k);
         var glow = new GameObject("SmoothPortraits fire light").AddComponent<Light>();
         glow.type = LightType.Point; glow.renderMode = LightRenderMode.ForcePixel;
         glow.shadows = TestShadows ? LightShadows.Soft : LightShadows.None;

@@ -31,11 +31,17 @@ namespace SmoothPortraits
       return portrait != null && portrait.isActiveAndEnabled && portrait.portrait != null && portrait.portrait.isActiveAndEnabled;
     }
 
+    /// <summary>The camera that draws the kerbal: their seat's portrait camera if there is one, their own if not.</summary>
+    internal static Camera CameraOf(Kerbal k)
+    {
+      var member = k.protoCrewMember;
+      return member != null && member.seat != null && member.seat.portraitCamera != null ? member.seat.portraitCamera : k.kerbalCam;
+    }
+
     /// <summary>Draws the kerbal's portrait now, with the head leaned and the camera shaken for it.</summary>
     internal static void Picture(Kerbal k)
     {
-      var member = k.protoCrewMember;
-      var cam = member != null && member.seat != null && member.seat.portraitCamera != null ? member.seat.portraitCamera : k.kerbalCam;
+      var cam = CameraOf(k);
       if (cam == null) { return; }
       Ride.Taking(k);
       Ride.ShakeCamera(k);

@@ -155,8 +155,7 @@ namespace SmoothPortraits {
             h.q1 = between(0f, 6.3f); h.q2 = between(0f, 6.3f); h.q3 = between(0f, 6.3f);
             h.c1 = between(11f, 15f);
             h.c2 = between(16f, 21f);
-            ProtoCrewMember member = k.protoCrewMember;
-            h.cam = (member != null && member.seat != null && member.seat.portraitCamera != null) ? member.seat.portraitCamera : k.kerbalCam;
+            h.cam = Portraits.CameraOf(k);
             foreach (SkinnedMeshRenderer m in k.GetComponentsInChildren<SkinnedMeshRenderer>(true)) {
                 // Makes the skinned mesh pick up bone changes made between cameras within one
                 // frame.
