@@ -672,7 +672,7 @@ namespace SmoothPortraits
       Texture staticImage;
       float seed, rollFrom;                        // The roll rolls up from its own start, not from the start of the picture.
       const int Bands = 16;                        // More of them is a smoother tear.
-      Vector2 snowAt;                  // Where in the static picture the snow is taken from, this frame.
+      Vector2 snowAt;                              // Where in the static picture the snow is taken from, this frame.
       int snowFrame = -1;
       const float FlashFor = 0.07f, FireFor = 1.25f;
       const float TearFrom = 0.55f, SnowFrom = 1.15f, FadeFrom = 1.75f, End = 2.2f;
