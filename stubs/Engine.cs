@@ -29,8 +29,9 @@ namespace UnityEngine {
             else if (o is Component c) { c.gameObject.components.Remove(c); c.Gone(); }
             else o.gone = true;
         }
-        public static T FindObjectOfType<T>() where T : Object =>
-            GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).FirstOrDefault();
+        public static T FindObjectOfType<T>() where T : Object => Active<T>().FirstOrDefault();
+        // The components of a type on every object active in the scene.
+        internal static IEnumerable<T> Active<T>() => GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>());
         // Copies the object with its children and components; references inside the copy point at the copy.
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays) {
             var map = new Dictionary<Object, Object>();
@@ -210,8 +211,7 @@ namespace UnityEngine {
             Resume(false);
             Call("LateUpdate");
         }
-        private static MonoBehaviour[] Live() =>
-            GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>()).Where(m => m.enabled).ToArray();
+        private static MonoBehaviour[] Live() => Object.Active<MonoBehaviour>().Where(m => m.enabled).ToArray();
         private static void Call(string method) {
             foreach (var m in Live()) if (m) m.Call(method);
         }
